@@ -65,6 +65,9 @@ public class PalisadeTests
         File.WriteAllText(template, Template.Replace("%Version_Proxy%", "older"));
         File.SetLastWriteTime(template, File.GetLastWriteTime(proxy).AddMinutes(-1));
         Assert.Equal(string.Format(Calls, "084afd8aa0f84a7c9c3b1d1b9595cb07.xaml newer"), Run(folder).Item2);
+
+        File.Delete(template);
+        Assert.Equal(string.Format(Calls, "084afd8aa0f84a7c9c3b1d1b9595cb07.xaml newer"), Run(folder).Item2);
     }
 
     [Fact]

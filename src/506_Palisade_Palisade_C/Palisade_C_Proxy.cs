@@ -37,6 +37,7 @@ namespace Subassembly
             }
             else
             {
+                InitializeMethods(dllFile);
                 return;
             }
 
