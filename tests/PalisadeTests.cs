@@ -71,10 +71,14 @@ public class PalisadeTests
     }
 
     [Fact]
-    public void TemplateThatDoesNotCompileFailsTheLoad()
+    public void TemplateWithoutTheRuntimeClassFailsTheLoad()
     {
         Tuple<int, string, string> run = Run(Folder("not C#"));
         Assert.NotEqual(0, run.Item1);
         Assert.Contains("Failed to compile assembly from source!", run.Item3);
+
+        run = Run(Folder("public class %SubassemblyClassName_Proxy% { }"));
+        Assert.NotEqual(0, run.Item1);
+        Assert.Contains("Failed to load the proxy from ", run.Item3);
     }
 }

@@ -78,8 +78,9 @@ namespace Subassembly
 
                 _subassemblyProxy = System.Activator.CreateInstance(typeOfSubassembly);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                throw new ApplicationException("Failed to load the proxy from " + dllFile + "!", e);
             }
         }
 
