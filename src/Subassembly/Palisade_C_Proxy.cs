@@ -28,9 +28,9 @@ namespace Subassembly
             else if (System.IO.File.Exists(fileTemplate))
             {
                 DateTime dllFileCreatedTime = System.IO.File.GetLastWriteTime(dllFile);
-                DateTime fileTemlateCreatedTime = System.IO.File.GetLastWriteTime(fileTemplate);
+                DateTime fileTemplateCreatedTime = System.IO.File.GetLastWriteTime(fileTemplate);
 
-                if (dllFileCreatedTime < fileTemlateCreatedTime)
+                if (dllFileCreatedTime < fileTemplateCreatedTime)
                 {
                     shouldCreateProxy = true;
                 }
