@@ -48,10 +48,7 @@ namespace Subassembly
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "084afd8aa0f84a7c9c3b1d1b9595cb07");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "10.5.604.0");
 
-                string System_Windows_Forms = "System.Windows.Forms.dll";
-                string Microsoft_CSharp = "Microsoft.CSharp.dll";
-                string System_dll = "System.dll";
-                String[] assembliesReferenced = new string[] { System_Windows_Forms, Microsoft_CSharp, System_dll };
+                string[] assembliesReferenced = new string[] { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
                 if (System.IO.File.Exists(dllFile))
                 {
